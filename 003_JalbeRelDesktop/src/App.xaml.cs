@@ -9,7 +9,7 @@ namespace JalbeRel.Desktop;
 /// <summary>
 /// Provides application-specific behavior to supplement the default Application class.
 /// </summary>
-public partial class App : Application
+public partial class App : Microsoft.UI.Xaml.Application
 {
     private Mutex? _instanceMutex;
 

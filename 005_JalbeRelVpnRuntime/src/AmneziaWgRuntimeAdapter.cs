@@ -45,7 +45,7 @@ public sealed class AmneziaWgRuntimeAdapter : IVpnRuntime
         if (_operation.CurrentCount == 0)
             return Task.FromResult(_status);
         var services = _services.GetOwnedServices();
-        // Running beats busy. A tunnel that drops after being Connected becomes Error with a
+        // Running beats busy. A tunnel that drops after being Connected becomes Failed with a
         // message, not Disconnected, so the user sees the drop.
         if (services.Any(service => service.IsRunning))
             _status = VpnRuntimeStatus.Connected;
@@ -54,7 +54,7 @@ public sealed class AmneziaWgRuntimeAdapter : IVpnRuntime
         else if (_status == VpnRuntimeStatus.Connected)
         {
             LastErrorMessage = "Туннель остановлен. Нажмите «Подключить» снова.";
-            _status = VpnRuntimeStatus.Error;
+            _status = VpnRuntimeStatus.Failed;
         }
         return Task.FromResult(_status);
     }
@@ -110,17 +110,17 @@ public sealed class AmneziaWgRuntimeAdapter : IVpnRuntime
         catch (OperationCanceledException)
         {
             // Cancellation still removes a half-installed service, but it rethrows instead of
-            // reporting Error.
+            // reporting Failed.
             await CleanupFailedConnectAsync();
             throw;
         }
         catch (Exception ex)
         {
-            // Cleanup runs first because it sets Disconnected. The Error assignment after it must
+            // Cleanup runs first because it sets Disconnected. The Failed assignment after it must
             // come last.
             await CleanupFailedConnectAsync();
             LastErrorMessage = ex.Message;
-            _status = VpnRuntimeStatus.Error;
+            _status = VpnRuntimeStatus.Failed;
             return false;
         }
         finally
@@ -156,7 +156,7 @@ public sealed class AmneziaWgRuntimeAdapter : IVpnRuntime
             // If the tunnel is still up after a failed disconnect, keep reporting Connected.
             _status = _services.GetOwnedServices().Any(service => service.IsRunning)
                 ? VpnRuntimeStatus.Connected
-                : VpnRuntimeStatus.Error;
+                : VpnRuntimeStatus.Failed;
             throw;
         }
         finally
@@ -191,7 +191,7 @@ public sealed class AmneziaWgRuntimeAdapter : IVpnRuntime
         };
         if (configPath is not null) arguments.AddRange(["-ConfigPath", configPath]);
         return _processLauncher.LaunchAsync(
-            powerShell, arguments, runElevated: true, cancellationToken, paths.RootDirectory);
+            powerShell, arguments, requireElevation: true, cancellationToken, paths.RootDirectory);
     }
 
     /// <summary>

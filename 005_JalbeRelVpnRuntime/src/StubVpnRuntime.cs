@@ -4,7 +4,7 @@ using JalbeRel.Application.Models;
 namespace JalbeRel.Vpn.Runtime;
 
 /// <summary>
-/// Never opens a tunnel. A complete profile always ends in Error with a message saying Stub mode is
+/// Never opens a tunnel. A complete profile always ends in Failed with a message saying Stub mode is
 /// active.
 /// </summary>
 public sealed class StubVpnRuntime : IVpnRuntime
@@ -25,7 +25,7 @@ public sealed class StubVpnRuntime : IVpnRuntime
             string.IsNullOrWhiteSpace(profile.PrivateKey) ||
             string.IsNullOrWhiteSpace(profile.ServerPublicKey))
         {
-            _status = VpnRuntimeStatus.Error;
+            _status = VpnRuntimeStatus.Failed;
             LastErrorMessage = "AmneziaWG profile is incomplete.";
             return false;
         }
@@ -35,7 +35,7 @@ public sealed class StubVpnRuntime : IVpnRuntime
         // Имитация рукопожатия; реальный туннель в Bundled-режиме запускает amneziawg.exe.
         await Task.Delay(150, cancellationToken);
         LastErrorMessage = "Конфиг с backend получен, но режим Stub: bundled AmneziaWG на Windows не используется. Укажите vpn.mode = Bundled и добавьте amneziawg.exe с wintun.dll.";
-        _status = VpnRuntimeStatus.Error;
+        _status = VpnRuntimeStatus.Failed;
         return false;
     }
 

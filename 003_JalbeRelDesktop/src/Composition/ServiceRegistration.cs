@@ -74,7 +74,7 @@ public static class ServiceRegistration
         services.AddSingleton<VpnConnectionManager>();
         // Exactly one IVpnRuntime is registered: the AmneziaWG-backed adapter for that mode, and
         // the stub for every other mode value.
-        if (appConfiguration.Vpn.Mode == AmneziaWgRuntimeMode.AmneziaWgBacked)
+        if (appConfiguration.Vpn.Mode == AmneziaWgRuntimeMode.Bundled)
         {
             services.AddSingleton<IVpnRuntime, AmneziaWgRuntimeAdapter>();
         }

@@ -126,12 +126,12 @@ public sealed class MainVpnViewModel : ViewModelBase
             : "Подключить VPN";
 
     /// <summary>
-    /// Connect needs the Real runtime mode and present runtime files. Outside Real mode the button
+    /// Connect needs the Bundled runtime mode and present runtime files. Outside Bundled mode the button
     /// can still disconnect but never connect.
     /// </summary>
     public bool ConnectCanExecute => !_isOperationInProgress
                                     && _runtimeFilesOk
-                                    && _vpnOptions.Mode == AmneziaWgRuntimeMode.Real
+                                    && _vpnOptions.Mode == AmneziaWgRuntimeMode.Bundled
                                     && _connectionState is not (VpnConnectionState.Connecting or VpnConnectionState.Connected);
 
     /// <summary>
@@ -154,7 +154,7 @@ public sealed class MainVpnViewModel : ViewModelBase
     public string DevicesSummary => $"{Math.Clamp(_devicesCount, 0, 3)} из 3";
 
     /// <summary>
-    /// Reloads subscription and devices, then rechecks runtime files in Real mode, then the tunnel
+    /// Reloads subscription and devices, then rechecks runtime files in Bundled mode, then the tunnel
     /// status. A failed readiness check still queries the status, so a tunnel that is already
     /// running is shown as connected, not failed.
     /// </summary>
@@ -162,7 +162,7 @@ public sealed class MainVpnViewModel : ViewModelBase
     {
         await RefreshSummaryAsync();
 
-        if (_vpnOptions.Mode == AmneziaWgRuntimeMode.Real)
+        if (_vpnOptions.Mode == AmneziaWgRuntimeMode.Bundled)
         {
             _runtimeFilesOk = _bundledRuntime.TryGetReadiness(out var runtimeMessage);
             _runtimeReadinessMessage = runtimeMessage;
@@ -231,7 +231,7 @@ public sealed class MainVpnViewModel : ViewModelBase
 
         // Readiness is checked again at click time because files may have disappeared since the
         // last refresh. The result is cached so later polls keep reporting Failed.
-        if (_vpnOptions.Mode == AmneziaWgRuntimeMode.Real && !_bundledRuntime.TryGetReadiness(out var runtimeMessage))
+        if (_vpnOptions.Mode == AmneziaWgRuntimeMode.Bundled && !_bundledRuntime.TryGetReadiness(out var runtimeMessage))
         {
             _runtimeFilesOk = false;
             _runtimeReadinessMessage = runtimeMessage;

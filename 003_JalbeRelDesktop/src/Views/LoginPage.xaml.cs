@@ -25,7 +25,7 @@ public sealed partial class LoginPage : Page
     {
         InitializeComponent();
 
-        var services = ((App)Application.Current).Services;
+        var services = ((App)Microsoft.UI.Xaml.Application.Current).Services;
         ViewModel = services.GetRequiredService<LoginViewModel>();
         DataContext = ViewModel;
         ApplyModeVisualState();

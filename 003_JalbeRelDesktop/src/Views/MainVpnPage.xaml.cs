@@ -24,7 +24,7 @@ public sealed partial class MainVpnPage : Page
     {
         InitializeComponent();
 
-        var services = ((App)Application.Current).Services;
+        var services = ((App)Microsoft.UI.Xaml.Application.Current).Services;
         ViewModel = services.GetRequiredService<MainVpnViewModel>();
         DataContext = ViewModel;
 
