@@ -3,10 +3,6 @@ using JalbeRel.Application.Models;
 using JalbeRel.Application.Services;
 using JalbeRel.Application.UseCases;
 using JalbeRel.Contracts.Devices;
-using JalbeRel.Infrastructure.Api;
-using JalbeRel.Infrastructure.Auth;
-using JalbeRel.Infrastructure.Configuration;
-using JalbeRel.Infrastructure.Storage;
 using JalbeRel.Vpn.Runtime;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -48,11 +44,9 @@ public sealed class ApplicationTests(StubServer server)
     [Fact]
     public async Task Restore_without_stored_tokens_asks_no_server()
     {
-        var sessions = new SessionManager(new TokenStore(new LocalSettingsStore(StubServer.NewFolder())));
-        var unreachable = new ApiOptions { BaseUrl = $"https://127.0.0.1:{StubServer.FreePort()}/api/v1/" };
-        var auth = new AuthService(new ApiClient(ApiTransport.CreateClient(unreachable)), sessions);
+        var sessions = StubServer.NewSessionManager();
 
-        Assert.False(await new RestoreSessionUseCase(sessions, auth).ExecuteAsync());
+        Assert.False(await new RestoreSessionUseCase(sessions, StubServer.UnreachableAuth(sessions)).ExecuteAsync());
     }
 
     private sealed class FailingConfigService(string? code, string message) : IVpnConfigService

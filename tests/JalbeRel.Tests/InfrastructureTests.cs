@@ -66,7 +66,7 @@ public sealed class InfrastructureTests(StubServer server)
     [Fact]
     public async Task AuthService_maps_server_errors_to_russian_texts()
     {
-        var auth = new AuthService(new ApiClient(ApiTransport.CreateClient(server.Options)), NewSessionManager());
+        var auth = new AuthService(new ApiClient(ApiTransport.CreateClient(server.Options)), StubServer.NewSessionManager());
         var email = StubServer.NewEmail();
         Assert.True((await auth.RegisterAsync(email, StubServer.Password)).Success);
 
@@ -77,10 +77,9 @@ public sealed class InfrastructureTests(StubServer server)
     [Fact]
     public async Task Refresh_against_an_unreachable_server_keeps_the_session()
     {
-        var sessions = NewSessionManager();
+        var sessions = StubServer.NewSessionManager();
         await sessions.SaveTokensAsync("access", "refresh");
-        var options = new ApiOptions { BaseUrl = $"https://127.0.0.1:{StubServer.FreePort()}/api/v1/" };
-        var auth = new AuthService(new ApiClient(ApiTransport.CreateClient(options)), sessions);
+        var auth = StubServer.UnreachableAuth(sessions);
 
         await Assert.ThrowsAsync<SessionRestoreUnavailableException>(() => auth.TryRefreshAsync());
         Assert.True((await sessions.GetSessionAsync()).HasTokens);
@@ -121,8 +120,6 @@ public sealed class InfrastructureTests(StubServer server)
         text = await File.ReadAllTextAsync(await writer.WriteAsync(profile with { Address = ["10.8.0.2/32", "fd00::2/128"] }));
         Assert.Contains("AllowedIPs = 0.0.0.0/0, ::/0", text);
     }
-
-    private static SessionManager NewSessionManager() => new(new TokenStore(new LocalSettingsStore(StubServer.NewFolder())));
 
     /// <summary>
     /// An ApiClient whose every request gets the given reply.

@@ -4,6 +4,7 @@ using JalbeRel.Application.UseCases;
 using JalbeRel.Contracts.Auth;
 using JalbeRel.Desktop.Composition;
 using JalbeRel.Infrastructure.Api;
+using JalbeRel.Infrastructure.Auth;
 using JalbeRel.Infrastructure.Configuration;
 using JalbeRel.Infrastructure.Storage;
 using JalbeRel.Stubs.Api;
@@ -95,6 +96,17 @@ public sealed class StubServer : IAsyncLifetime
 
         return File.ReadAllLines(_urlLog).Last();
     }
+
+    /// <summary>
+    /// A session store in a folder of its own, empty.
+    /// </summary>
+    public static SessionManager NewSessionManager() => new(new TokenStore(new LocalSettingsStore(NewFolder())));
+
+    /// <summary>
+    /// An AuthService whose server is a loopback port nothing listens on.
+    /// </summary>
+    public static AuthService UnreachableAuth(SessionManager sessions) =>
+        new(new ApiClient(ApiTransport.CreateClient(new ApiOptions { BaseUrl = $"https://127.0.0.1:{FreePort()}/api/v1/" })), sessions);
 
     public static string NewEmail() => $"pilot-{Guid.NewGuid():N}@example.com";
 
