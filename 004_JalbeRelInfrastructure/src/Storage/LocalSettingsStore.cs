@@ -11,6 +11,7 @@ public sealed class LocalSettingsStore
 {
     private readonly string _settingsPath;
     private readonly SemaphoreSlim _lock = new(1, 1);
+    private readonly SemaphoreSlim _writeLock = new(1, 1);
     private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web)
     {
         WriteIndented = true
@@ -40,23 +41,39 @@ public sealed class LocalSettingsStore
     }
 
     /// <summary>
-    /// Load and save each take the lock separately, so two concurrent writers can both load the
-    /// same state and the later save drops the other's key.
+    /// Writers hold the write lock from load to save, so a concurrent writer loads the map only
+    /// after the other's key is saved.
     /// </summary>
     public async Task SetStringAsync(string key, string value, CancellationToken cancellationToken = default)
     {
-        var values = await LoadAsync(cancellationToken);
-        values[key] = value;
-        await SaveAsync(values, cancellationToken);
+        await _writeLock.WaitAsync(cancellationToken);
+        try
+        {
+            var values = await LoadAsync(cancellationToken);
+            values[key] = value;
+            await SaveAsync(values, cancellationToken);
+        }
+        finally
+        {
+            _writeLock.Release();
+        }
     }
 
     public async Task RemoveAsync(string key, CancellationToken cancellationToken = default)
     {
-        var values = await LoadAsync(cancellationToken);
-        // The file is rewritten only when the key actually existed.
-        if (values.Remove(key))
+        await _writeLock.WaitAsync(cancellationToken);
+        try
         {
-            await SaveAsync(values, cancellationToken);
+            var values = await LoadAsync(cancellationToken);
+            // The file is rewritten only when the key actually existed.
+            if (values.Remove(key))
+            {
+                await SaveAsync(values, cancellationToken);
+            }
+        }
+        finally
+        {
+            _writeLock.Release();
         }
     }
 

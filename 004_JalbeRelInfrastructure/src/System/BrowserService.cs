@@ -22,7 +22,7 @@ public sealed class BrowserService : IBrowserService
             {
                 FileName = url,
                 UseShellExecute = true
-            });
+            })?.Dispose();
         }
         catch
         {
