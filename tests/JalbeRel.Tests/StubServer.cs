@@ -64,6 +64,7 @@ public sealed class StubServer : IAsyncLifetime
     {
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome ?? NewFolder());
         var services = ServiceRegistration.Build();
+        // The store takes its folder from XDG_DATA_HOME when it is created: now, before the next Compose.
         services.GetRequiredService<LocalSettingsStore>();
         return services;
     }
