@@ -8,11 +8,11 @@ set -euo pipefail
 cd "$(dirname "$0")"
 port=5443
 run_dir="$PWD/.run"
-desktop=003_JalbeRelDesktop/bin/Debug/net10.0-desktop
+desktop=src/JalbeRel.Desktop/bin/Debug/net10.0-desktop
 mkdir -p "$run_dir"
 
 dotnet build stubs/ApiStub/ApiStub.csproj -nologo -v q
-dotnet build 003_JalbeRelDesktop/JalbeRel.Desktop.csproj -nologo -v q
+dotnet build src/JalbeRel.Desktop/JalbeRel.Desktop.csproj -nologo -v q
 
 stub_running() { (exec 3<>"/dev/tcp/127.0.0.1/$port") 2>/dev/null; }
 if ! stub_running; then
