@@ -24,9 +24,9 @@ public sealed class NavigationService : INavigationService
 
         Type? pageType = route switch
         {
-            "splash" => typeof(SplashPage),
-            "login" => typeof(LoginPage),
-            "shell" => typeof(ShellPage),
+            Routes.Splash => typeof(SplashPage),
+            Routes.Login => typeof(LoginPage),
+            Routes.Shell => typeof(ShellPage),
             _ => null
         };
 

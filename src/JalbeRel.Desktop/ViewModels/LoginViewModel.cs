@@ -87,7 +87,7 @@ public sealed class LoginViewModel : ViewModelBase
 
         if (result.Success)
         {
-            _navigationService.NavigateTo("shell");
+            _navigationService.NavigateTo(Routes.Shell);
             return;
         }
 
@@ -126,7 +126,7 @@ public sealed class LoginViewModel : ViewModelBase
 
         if (result.Success)
         {
-            _navigationService.NavigateTo("shell");
+            _navigationService.NavigateTo(Routes.Shell);
             return;
         }
 

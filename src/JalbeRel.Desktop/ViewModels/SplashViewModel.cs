@@ -57,7 +57,7 @@ public sealed class SplashViewModel : ViewModelBase
             Status = "Восстанавливаем сеанс...";
             var sessionRestored = await _restoreSessionUseCase.ExecuteAsync();
             Status = sessionRestored ? "Открываем приложение..." : "Открываем вход...";
-            _navigationService.NavigateTo(sessionRestored ? "shell" : "login");
+            _navigationService.NavigateTo(sessionRestored ? Routes.Shell : Routes.Login);
         }
         catch (SessionRestoreUnavailableException exception)
         {

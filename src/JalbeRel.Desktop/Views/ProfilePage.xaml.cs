@@ -57,7 +57,7 @@ public sealed partial class ProfilePage : Page
             // Login navigation happens only after logout completes; if it throws, the page and
             // session stay.
             await _logoutUseCase.ExecuteAsync();
-            _navigationService.NavigateTo("login");
+            _navigationService.NavigateTo(Routes.Login);
         }
         catch
         {
