@@ -42,8 +42,7 @@ public sealed class VpnConnectionManager
         var fetch = await _vpnConfigService.GetAmneziaWgProfileAsync(cancellationToken);
         if (!fetch.Success)
         {
-            var message = FormatConfigFetchMessage(fetch);
-            return (VpnConnectionState.Failed, message);
+            return (VpnConnectionState.Failed, FormatConfigFetchMessage(fetch));
         }
 
         var profile = fetch.Profile!;
@@ -52,12 +51,7 @@ public sealed class VpnConnectionManager
             return (VpnConnectionState.Failed, "Профиль AmneziaWG неполный или некорректный.");
         }
 
-        var connected = await _vpnRuntime.ConnectAsync(profile, cancellationToken);
-        if (!connected)
-        {
-            return await GetStatusAsync(cancellationToken);
-        }
-
+        await _vpnRuntime.ConnectAsync(profile, cancellationToken);
         return await GetStatusAsync(cancellationToken);
     }
 

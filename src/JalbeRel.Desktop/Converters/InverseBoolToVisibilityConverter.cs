@@ -10,7 +10,7 @@ public sealed class InverseBoolToVisibilityConverter : IValueConverter
     /// </summary>
     public object Convert(object value, Type targetType, object parameter, string language)
     {
-        return value is bool and true
+        return value is true
             ? Visibility.Collapsed
             : Visibility.Visible;
     }

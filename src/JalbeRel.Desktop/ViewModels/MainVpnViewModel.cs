@@ -14,26 +14,26 @@ namespace JalbeRel.Desktop.ViewModels;
 /// </summary>
 public sealed class MainVpnViewModel : ViewModelBase
 {
-    private static readonly Microsoft.UI.Xaml.Media.Brush ConnectedAccent =
+    private static readonly Brush ConnectedAccent =
         new SolidColorBrush(Color.FromArgb(255, 29, 209, 161));
-    private static readonly Microsoft.UI.Xaml.Media.Brush DisconnectedAccent =
+    private static readonly Brush DisconnectedAccent =
         new SolidColorBrush(Color.FromArgb(255, 255, 106, 0));
-    private static readonly Microsoft.UI.Xaml.Media.Brush ConnectingAccent =
+    private static readonly Brush ConnectingAccent =
         new SolidColorBrush(Color.FromArgb(255, 255, 210, 77));
-    private static readonly Microsoft.UI.Xaml.Media.Brush FailedAccent =
+    private static readonly Brush FailedAccent =
         new SolidColorBrush(Color.FromArgb(255, 255, 85, 85));
 
     /// <summary>
     /// Tints use the same RGB as the accents with alpha 32, about 12% opacity, so a background tint
     /// always matches its accent.
     /// </summary>
-    private static readonly Microsoft.UI.Xaml.Media.Brush ConnectedTint =
+    private static readonly Brush ConnectedTint =
         new SolidColorBrush(Color.FromArgb(32, 29, 209, 161));
-    private static readonly Microsoft.UI.Xaml.Media.Brush DisconnectedTint =
+    private static readonly Brush DisconnectedTint =
         new SolidColorBrush(Color.FromArgb(32, 255, 106, 0));
-    private static readonly Microsoft.UI.Xaml.Media.Brush ConnectingTint =
+    private static readonly Brush ConnectingTint =
         new SolidColorBrush(Color.FromArgb(32, 255, 210, 77));
-    private static readonly Microsoft.UI.Xaml.Media.Brush FailedTint =
+    private static readonly Brush FailedTint =
         new SolidColorBrush(Color.FromArgb(32, 255, 85, 85));
 
     private readonly VpnConnectionManager _vpnConnectionManager;
@@ -89,7 +89,7 @@ public sealed class MainVpnViewModel : ViewModelBase
     /// While disconnecting, _connectionState still holds the old value, so _isDisconnecting takes
     /// priority and shows the in-progress colour instead of the connected one.
     /// </summary>
-    public Microsoft.UI.Xaml.Media.Brush StatusAccentBrush => _isDisconnecting
+    public Brush StatusAccentBrush => _isDisconnecting
         ? ConnectingAccent
         : _connectionState switch
         {
@@ -99,7 +99,7 @@ public sealed class MainVpnViewModel : ViewModelBase
             _ => DisconnectedAccent
         };
 
-    public Microsoft.UI.Xaml.Media.Brush StatusTintBrush => _isDisconnecting
+    public Brush StatusTintBrush => _isDisconnecting
         ? ConnectingTint
         : _connectionState switch
         {
@@ -166,12 +166,6 @@ public sealed class MainVpnViewModel : ViewModelBase
         {
             _runtimeFilesOk = _bundledRuntime.TryGetReadiness(out var runtimeMessage);
             _runtimeReadinessMessage = runtimeMessage;
-
-            if (!_runtimeFilesOk)
-            {
-                await RefreshConnectionStatusAsync();
-                return;
-            }
         }
         else
         {
@@ -304,8 +298,7 @@ public sealed class MainVpnViewModel : ViewModelBase
         // the reverse.
         try
         {
-            var subscription = await _getSubscriptionUseCase.ExecuteAsync();
-            _subscription = subscription;
+            _subscription = await _getSubscriptionUseCase.ExecuteAsync();
         }
         catch
         {

@@ -11,11 +11,11 @@ namespace JalbeRel.Desktop.ViewModels;
 /// </summary>
 public sealed class ProfileViewModel : ViewModelBase
 {
-    private static readonly Microsoft.UI.Xaml.Media.Brush ActiveBadgeBrush =
+    private static readonly Brush ActiveBadgeBrush =
         new SolidColorBrush(Color.FromArgb(255, 29, 209, 161));
-    private static readonly Microsoft.UI.Xaml.Media.Brush InactiveBadgeBrush =
+    private static readonly Brush InactiveBadgeBrush =
         new SolidColorBrush(Color.FromArgb(255, 255, 112, 112));
-    private static readonly Microsoft.UI.Xaml.Media.Brush UnknownBadgeBrush =
+    private static readonly Brush UnknownBadgeBrush =
         new SolidColorBrush(Color.FromArgb(255, 255, 210, 77));
 
     private readonly GetProfileUseCase _getProfileUseCase;
@@ -75,7 +75,7 @@ public sealed class ProfileViewModel : ViewModelBase
     /// The brush is chosen by the exact badge text, so these strings must stay identical to the
     /// ones BuildSubscriptionInfo produces.
     /// </summary>
-    public Microsoft.UI.Xaml.Media.Brush PlanBadgeBrush => PlanBadge switch
+    public Brush PlanBadgeBrush => PlanBadge switch
     {
         "АКТИВЕН" => ActiveBadgeBrush,
         "НЕАКТИВЕН" => InactiveBadgeBrush,

@@ -1,7 +1,9 @@
+using JalbeRel.Application.Models;
 using JalbeRel.Desktop.ViewModels;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Navigation;
 
 namespace JalbeRel.Desktop.Views;
 
@@ -18,7 +20,7 @@ public sealed partial class DevicesPage : Page
         DataContext = ViewModel;
     }
 
-    protected override async void OnNavigatedTo(Microsoft.UI.Xaml.Navigation.NavigationEventArgs e)
+    protected override async void OnNavigatedTo(NavigationEventArgs e)
     {
         base.OnNavigatedTo(e);
         // Runs on every navigation to this page, so the list is reloaded on each visit, including
@@ -29,7 +31,7 @@ public sealed partial class DevicesPage : Page
     private async void RemoveSelectedButton_OnClick(object sender, RoutedEventArgs e)
     {
         // The as cast passes null when nothing is selected.
-        await ViewModel.RemoveAsync(DevicesList.SelectedItem as JalbeRel.Application.Models.DeviceSummary);
+        await ViewModel.RemoveAsync(DevicesList.SelectedItem as DeviceSummary);
     }
 
     private void DevicesList_OnSelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -37,7 +39,7 @@ public sealed partial class DevicesPage : Page
         // Guards against the handler running before the named button field is assigned.
         if (RemoveSelectedButton is not null)
         {
-            RemoveSelectedButton.IsEnabled = DevicesList.SelectedItem is JalbeRel.Application.Models.DeviceSummary;
+            RemoveSelectedButton.IsEnabled = DevicesList.SelectedItem is DeviceSummary;
         }
     }
 

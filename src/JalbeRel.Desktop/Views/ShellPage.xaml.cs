@@ -1,6 +1,7 @@
 using JalbeRel.Desktop.Navigation;
 using JalbeRel.Desktop.ViewModels;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Navigation;
 
@@ -18,8 +19,7 @@ public sealed partial class ShellPage : Page
 
         // Services come from the App instance because XAML creates pages through a parameterless
         // constructor, so nothing can be injected.
-        var app = (App)Microsoft.UI.Xaml.Application.Current;
-        var services = app.Services;
+        var services = ((App)Microsoft.UI.Xaml.Application.Current).Services;
         _navigationService = services.GetRequiredService<INavigationService>();
 
         ViewModel = services.GetRequiredService<ShellViewModel>();
@@ -28,7 +28,6 @@ public sealed partial class ShellPage : Page
         // Every frame navigation, including Back, reports the new page type so the view model can
         // mark the matching section.
         ShellFrame.Navigated += ShellFrame_OnNavigated;
-
     }
 
     private void ShellFrame_OnNavigated(object sender, NavigationEventArgs e)
@@ -46,29 +45,29 @@ public sealed partial class ShellPage : Page
         ShellFrame.Navigate(typeof(MainVpnPage));
     }
 
-    private async void LogoutButton_OnClick(object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
+    private async void LogoutButton_OnClick(object sender, RoutedEventArgs e)
     {
         // The session is cleared before leaving, so the login page never sees a signed-in state.
         await ViewModel.LogoutAsync();
-        _navigationService.NavigateTo("login");
+        _navigationService.NavigateTo(Routes.Login);
     }
 
-    private void MainVpnButton_OnClick(object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
+    private void MainVpnButton_OnClick(object sender, RoutedEventArgs e)
     {
         ShellFrame.Navigate(typeof(MainVpnPage));
     }
 
-    private void SubscriptionButton_OnClick(object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
+    private void SubscriptionButton_OnClick(object sender, RoutedEventArgs e)
     {
         ShellFrame.Navigate(typeof(SubscriptionPage));
     }
 
-    private void DevicesButton_OnClick(object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
+    private void DevicesButton_OnClick(object sender, RoutedEventArgs e)
     {
         ShellFrame.Navigate(typeof(DevicesPage));
     }
 
-    private void ProfileButton_OnClick(object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
+    private void ProfileButton_OnClick(object sender, RoutedEventArgs e)
     {
         ShellFrame.Navigate(typeof(ProfilePage));
     }

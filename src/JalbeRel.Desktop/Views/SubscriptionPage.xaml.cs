@@ -14,12 +14,9 @@ public sealed partial class SubscriptionPage : Page
     {
         InitializeComponent();
 
-        var app = (App)Microsoft.UI.Xaml.Application.Current;
-        var services = app.Services;
-
         // A fresh view model is resolved on each page construction, so its state lasts only as
         // long as the page instance.
-        ViewModel = services.GetRequiredService<SubscriptionViewModel>();
+        ViewModel = ((App)Microsoft.UI.Xaml.Application.Current).Services.GetRequiredService<SubscriptionViewModel>();
 
         DataContext = ViewModel;
     }

@@ -43,17 +43,13 @@ public sealed class DeviceService : IDeviceService
     /// </summary>
     private static DeviceSummary Map(DeviceDto dto)
     {
-        var lastSeen = DateTimeOffset.TryParse(dto.LastSeenAt, out var parsed)
-            ? parsed
-            : (DateTimeOffset?)null;
-
         return new DeviceSummary(
             Id: dto.Id,
             DeviceUuid: dto.DeviceUuid,
             DeviceName: dto.DeviceName,
             Platform: dto.Platform,
             AppVersion: dto.AppVersion,
-            LastSeenAt: lastSeen,
+            LastSeenAt: DateTimeOffset.TryParse(dto.LastSeenAt, out var lastSeen) ? lastSeen : null,
             IsActive: dto.IsActive);
     }
 }
