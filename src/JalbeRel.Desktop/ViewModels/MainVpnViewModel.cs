@@ -43,7 +43,6 @@ public sealed class MainVpnViewModel : ViewModelBase
     private readonly IBundledRuntimeResolver _bundledRuntime;
     private VpnConnectionState _connectionState;
     private string _status = "VPN ВЫКЛЮЧЕН";
-    private readonly string _transport = "AmneziaWG";
     private string _statusMessage = "Нажмите на метеорит, чтобы подключиться.";
     private SubscriptionSummary? _subscription;
     private int _devicesCount;
@@ -78,7 +77,7 @@ public sealed class MainVpnViewModel : ViewModelBase
         private set => SetProperty(ref _status, value);
     }
 
-    public string Transport => _transport;
+    public string Transport => "AmneziaWG";
     public string StatusMessage
     {
         get => _statusMessage;

@@ -93,8 +93,8 @@ public sealed class ShellViewModel : ViewModelBase
 
         try
         {
-            var state = await _userService.GetCurrentUserAsync();
-            if (state is null)
+            var user = await _userService.GetCurrentUserAsync();
+            if (user is null)
             {
                 // Keeps a registration failure message instead of replacing it with the generic
                 // one.
@@ -103,7 +103,7 @@ public sealed class ShellViewModel : ViewModelBase
             }
 
             // A successful profile load replaces any registration warning set above.
-            UserSummary = $"{state.Email} · {(state.EmailVerified ? "email подтвержден" : "email не подтвержден")}";
+            UserSummary = $"{user.Email} · {(user.EmailVerified ? "email подтвержден" : "email не подтвержден")}";
         }
         catch (Exception)
         {

@@ -37,7 +37,7 @@ public sealed partial class ProfilePage : Page
 
     private void DevicesButton_OnClick(object sender, RoutedEventArgs e) => Frame?.Navigate(typeof(DevicesPage));
 
-    private void TelegramButton_OnClick(object sender, RoutedEventArgs e) => Frame?.Navigate(typeof(HelpSupportPage));
+    private void HelpButton_OnClick(object sender, RoutedEventArgs e) => Frame?.Navigate(typeof(HelpSupportPage));
 
     private void BackButton_OnClick(object sender, RoutedEventArgs e)
     {
